@@ -25,4 +25,14 @@ public enum PrivilegedAction
     ForwardCommandToAgent,
 
     LockWorkstation,
+
+    Logoff,
+
+    OpenUrl,
+
+    RunAllowlistedExecutable,
+
+    OpenAllowlistedPath,
+
+    CreateAgentWindowsAccount,
 }

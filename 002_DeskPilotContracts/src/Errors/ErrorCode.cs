@@ -52,4 +52,6 @@ public enum ErrorCode
     Cancelled,
 
     TimedOut,
+
+    ExecutionFailed,
 }

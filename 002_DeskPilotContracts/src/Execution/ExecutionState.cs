@@ -31,4 +31,14 @@ public enum ExecutionState
     AgentUnavailable,
 
     Rejected,
+
+    Validating,
+
+    AuthRequired,
+
+    Verifying,
+
+    ManualInterventionRequired,
+
+    Unknown,
 }

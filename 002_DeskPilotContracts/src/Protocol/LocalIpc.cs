@@ -59,7 +59,7 @@ public sealed class MessageEnvelope
         T payload,
         TimeProvider timeProvider,
         Guid? deviceId = null,
-        Guid? correlationId = null)
+        Guid? inReplyTo = null)
     {
         ArgumentNullException.ThrowIfNull(timeProvider);
         // GetTypeInfo on a source-generated context may return null for an unregistered type, so
@@ -74,7 +74,7 @@ public sealed class MessageEnvelope
             Type = type,
             SentAt = timeProvider.GetUtcNow(),
             DeviceId = deviceId,
-            CorrelationId = correlationId,
+            CorrelationId = inReplyTo,
             Payload = JsonSerializer.SerializeToElement(payload, typeInfo),
         };
     }
@@ -138,6 +138,8 @@ public sealed class PowerActionRequestPayload
     /// </summary>
     public bool ShowLocalWarning { get; init; } = true;
     public bool AllowCancel { get; init; } = true;
+    public bool Approved { get; init; }
+    public string? CountdownMessage { get; init; }
 }
 
 public sealed class PowerActionProgressPayload
@@ -148,7 +150,18 @@ public sealed class PowerActionProgressPayload
     /// Counts down toward zero for the pending action named by ExecutionId.
     /// </summary>
     public int RemainingSeconds { get; init; }
+    public string? Message { get; init; }
+    public bool CancellationAvailable { get; init; }
 }
+
+public sealed class PowerCountdownStartedPayload
+{
+    public required Guid ExecutionId { get; init; }
+    public required PrivilegedAction Action { get; init; }
+    public int DelaySeconds { get; init; }
+}
+
+public sealed record PowerCountdownEndedPayload(Guid ExecutionId);
 
 public sealed class ServiceStatusPayload
 {

@@ -26,7 +26,7 @@ public static class ExecutionExpiration
         }
 
         throw new DeskPilotException(
-            ErrorCode.ExecutionExpired,
+            ErrorCode.CommandExpired,
             $"Execution expired at {expiresAt:O}.");
     }
 }

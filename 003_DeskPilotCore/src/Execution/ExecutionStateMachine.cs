@@ -7,20 +7,20 @@ public static class ExecutionStateMachine
 {
     private static readonly HashSet<(ExecutionState From, ExecutionState To)> ValidTransitions =
     [
-        (ExecutionState.Admitted, ExecutionState.Validating),
-        (ExecutionState.Admitted, ExecutionState.Unknown),
+        (ExecutionState.Accepted, ExecutionState.Validating),
+        (ExecutionState.Accepted, ExecutionState.Unknown),
         (ExecutionState.Validating, ExecutionState.AuthRequired),
         (ExecutionState.Validating, ExecutionState.Expired),
         (ExecutionState.Validating, ExecutionState.Cancelled),
-        (ExecutionState.Validating, ExecutionState.PolicyDenied),
-        (ExecutionState.AuthRequired, ExecutionState.Executing),
+        (ExecutionState.Validating, ExecutionState.Rejected),
+        (ExecutionState.AuthRequired, ExecutionState.Running),
         (ExecutionState.AuthRequired, ExecutionState.Expired),
         (ExecutionState.AuthRequired, ExecutionState.ManualInterventionRequired),
         (ExecutionState.AuthRequired, ExecutionState.Cancelled),
         (ExecutionState.AuthRequired, ExecutionState.Failed),
-        (ExecutionState.Executing, ExecutionState.Verifying),
-        (ExecutionState.Executing, ExecutionState.Cancelled),
-        (ExecutionState.Executing, ExecutionState.Failed),
+        (ExecutionState.Running, ExecutionState.Verifying),
+        (ExecutionState.Running, ExecutionState.Cancelled),
+        (ExecutionState.Running, ExecutionState.Failed),
         (ExecutionState.Verifying, ExecutionState.Succeeded),
         (ExecutionState.Verifying, ExecutionState.Failed),
         (ExecutionState.Verifying, ExecutionState.Cancelled),
@@ -34,7 +34,7 @@ public static class ExecutionStateMachine
         if (!CanTransition(from, to))
         {
             throw new DeskPilotException(
-                ErrorCode.ExecutionConflict,
+                ErrorCode.InvalidStateTransition,
                 $"Invalid execution state transition: {from} → {to}.");
         }
 
@@ -46,7 +46,7 @@ public static class ExecutionStateMachine
             or ExecutionState.Failed
             or ExecutionState.Expired
             or ExecutionState.Cancelled
-            or ExecutionState.PolicyDenied
+            or ExecutionState.Rejected
             or ExecutionState.ManualInterventionRequired
             or ExecutionState.Unknown;
 }
