@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
-using System.Text.Json;
 using DeskPilot.Contracts.Protocol;
 
 namespace DeskPilot.CloudStandIn;
@@ -30,7 +29,7 @@ public sealed class CloudDevice
         _socket = socket;
         try
         {
-            while (await ReceiveAsync(socket, cancellationToken) is { } message)
+            while (await MessageFraming.ReceiveAsync(socket, cancellationToken) is { } message)
             {
                 // Accepted is an interim answer; the request waits for the final one.
                 if (message.CorrelationId is { } id
@@ -53,11 +52,10 @@ public sealed class CloudDevice
 
     public async Task SendAsync(WebSocket socket, MessageEnvelope envelope, CancellationToken cancellationToken)
     {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(envelope, DeskPilotJsonContext.Default.MessageEnvelope);
         await _sendLock.WaitAsync(cancellationToken);
         try
         {
-            await socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellationToken);
+            await MessageFraming.SendAsync(socket, envelope, cancellationToken);
         }
         finally
         {
@@ -90,26 +88,6 @@ public sealed class CloudDevice
         finally
         {
             _pending.TryRemove(envelope.MessageId, out _);
-        }
-    }
-
-    public static async Task<MessageEnvelope?> ReceiveAsync(WebSocket socket, CancellationToken cancellationToken)
-    {
-        using var message = new MemoryStream();
-        var buffer = new byte[8192];
-        while (true)
-        {
-            var result = await socket.ReceiveAsync(buffer, cancellationToken);
-            if (result.MessageType == WebSocketMessageType.Close)
-            {
-                return null;
-            }
-
-            message.Write(buffer, 0, result.Count);
-            if (result.EndOfMessage)
-            {
-                return JsonSerializer.Deserialize(message.ToArray(), DeskPilotJsonContext.Default.MessageEnvelope);
-            }
         }
     }
 }

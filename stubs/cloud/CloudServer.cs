@@ -90,7 +90,7 @@ public static class CloudServer
             }
 
             using var socket = await http.WebSockets.AcceptWebSocketAsync();
-            var hello = await CloudDevice.ReceiveAsync(socket, http.RequestAborted);
+            var hello = await MessageFraming.ReceiveAsync(socket, http.RequestAborted);
             if (hello?.Type != MessageType.DeviceHello
                 || hello.Payload?.Deserialize(json.DeviceHelloPayload)?.DeviceId != device.DeviceId)
             {

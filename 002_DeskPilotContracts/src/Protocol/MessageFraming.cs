@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Net.WebSockets;
 using System.Text.Json;
 using DeskPilot.Contracts.Errors;
 
@@ -6,7 +7,7 @@ namespace DeskPilot.Contracts.Protocol;
 
 /// <summary>
 /// One framing for both pipe ends: a 4-byte little-endian length, then the UTF-8 JSON of the
-/// envelope.
+/// envelope. On the cloud's WebSocket, each text message is one envelope.
 /// </summary>
 public static class MessageFraming
 {
@@ -58,6 +59,40 @@ public static class MessageFraming
         catch (JsonException ex)
         {
             throw new DeskPilotException(ErrorCode.InvalidMessage, "Message frame is not a valid envelope.", ex);
+        }
+    }
+
+    public static Task SendAsync(WebSocket socket, MessageEnvelope envelope, CancellationToken cancellationToken)
+    {
+        var body = JsonSerializer.SerializeToUtf8Bytes(envelope, DeskPilotJsonContext.Default.MessageEnvelope);
+        return socket.SendAsync(body, WebSocketMessageType.Text, true, cancellationToken);
+    }
+
+    /// <summary>
+    /// Returns null once the socket closes.
+    /// </summary>
+    public static async Task<MessageEnvelope?> ReceiveAsync(WebSocket socket, CancellationToken cancellationToken)
+    {
+        using var message = new MemoryStream();
+        var buffer = new byte[8192];
+        while (true)
+        {
+            var result = await socket.ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                return null;
+            }
+
+            message.Write(buffer, 0, result.Count);
+            if (message.Length > MaxFrameBytes)
+            {
+                throw new DeskPilotException(ErrorCode.InvalidMessage, $"Message exceeds {MaxFrameBytes} bytes.");
+            }
+
+            if (result.EndOfMessage)
+            {
+                return JsonSerializer.Deserialize(message.ToArray(), DeskPilotJsonContext.Default.MessageEnvelope);
+            }
         }
     }
 }

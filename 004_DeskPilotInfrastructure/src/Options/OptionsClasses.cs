@@ -21,6 +21,7 @@ public sealed class ServiceOptions
 
     public bool AllowCancelPowerActions { get; set; } = true;
     public bool ShowLocalPowerWarning { get; set; } = true;
+    public bool RequirePowerActionApproval { get; set; }
 
     /// <summary>
     /// Required and MinLength(1) reject a missing or empty value, but any non-empty string passes

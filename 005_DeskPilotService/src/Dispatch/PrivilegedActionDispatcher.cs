@@ -25,15 +25,15 @@ public sealed class PrivilegedActionDispatcher
     /// </summary>
     private static readonly HashSet<PrivilegedAction> AllowList =
     [
-        PrivilegedAction.Shutdown,
-        PrivilegedAction.Restart,
-        PrivilegedAction.Lock,
+        PrivilegedAction.ShutdownComputer,
+        PrivilegedAction.RestartComputer,
+        PrivilegedAction.LockWorkstation,
         PrivilegedAction.Logoff,
-        PrivilegedAction.CancelPendingPowerAction,
+        PrivilegedAction.CancelPendingShutdown,
         PrivilegedAction.GetPowerStatus,
-        PrivilegedAction.GetSessions,
+        PrivilegedAction.GetInteractiveSessions,
         PrivilegedAction.OpenUrl,
-        PrivilegedAction.Ping,
+        PrivilegedAction.ForwardCommandToAgent,
     ];
 
     private readonly PowerActionCoordinator _power;
@@ -66,20 +66,20 @@ public sealed class PrivilegedActionDispatcher
         CancellationToken cancellationToken)
     {
         if (!IsAllowed(action))
-            throw new DeskPilotException(ErrorCode.CommandNotAllowed, $"Action {action} is not in the compiled allowlist.");
+            throw new DeskPilotException(ErrorCode.PrivilegedActionDenied, $"Action {action} is not in the compiled allowlist.");
 
-        // Expiry is checked after the allowlist, so a disallowed action reports CommandNotAllowed
+        // Expiry is checked after the allowlist, so a disallowed action reports PrivilegedActionDenied
         // even when it has also expired.
         ExecutionExpiration.ThrowIfExpired(expiresAt, _timeProvider);
 
-        // Ping goes to the agent only when a commandId is supplied. Any other allowed action with
-        // no arm of its own, including a Ping with no commandId, falls through to the power
+        // ForwardCommandToAgent goes to the agent only when a commandId is supplied. Any other
+        // allowed action with no arm of its own, including a forward with no commandId, falls through to the power
         // coordinator.
         return action switch
         {
-            PrivilegedAction.Ping when commandId.HasValue =>
+            PrivilegedAction.ForwardCommandToAgent when commandId.HasValue =>
                 await ForwardToAgentAsync(executionId, commandId.Value, expiresAt, cancellationToken).ConfigureAwait(false),
-            PrivilegedAction.GetSessions => GetSessions(executionId),
+            PrivilegedAction.GetInteractiveSessions => GetSessions(executionId),
             PrivilegedAction.GetPowerStatus => GetPowerStatus(executionId),
             _ => await _power.ExecuteAsync(new PowerActionRequestPayload
             {
@@ -102,7 +102,7 @@ public sealed class PrivilegedActionDispatcher
     {
         var agents = _pipeHost.ConnectedAgents;
         if (agents.Count == 0)
-            throw new DeskPilotException(ErrorCode.AgentNotConnected, "No interactive agent is connected.");
+            throw new DeskPilotException(ErrorCode.AgentUnavailable, "No interactive agent is connected.");
 
         // Prefers the agent in the session this process reports as current. Otherwise it takes the
         // first connected agent, so the choice depends on the order in which agents connected.
@@ -137,7 +137,7 @@ public sealed class PrivilegedActionDispatcher
         }
         catch (OperationCanceledException)
         {
-            throw new DeskPilotException(ErrorCode.CommandTimedOut, "Timed out waiting for agent command result.");
+            throw new DeskPilotException(ErrorCode.TimedOut, "Timed out waiting for agent command result.");
         }
     }
 

@@ -86,6 +86,11 @@ public sealed class NamedPipeServerHost(
         }
     }
 
+    /// <summary>
+    /// Hands the envelope to BroadcastAsync without waiting for it.
+    /// </summary>
+    public void Broadcast(MessageEnvelope envelope) => _ = BroadcastAsync(envelope, CancellationToken.None);
+
     public async Task<AgentSessionConnection?> SendToSessionAsync(int sessionId, MessageEnvelope envelope, CancellationToken cancellationToken)
     {
         // This returns null when the session is unknown or disconnected, and in that case nothing
@@ -196,15 +201,15 @@ public sealed class NamedPipeServerHost(
 
             // Handshake
             var helloEnvelope = await PipeFraming.ReadAsync(pipe, stoppingToken).ConfigureAwait(false)
-                ?? throw new DeskPilotException(ErrorCode.AgentProtocolError, "Expected agent.hello.");
+                ?? throw new DeskPilotException(ErrorCode.PipeHandshakeFailed, "Expected agent.hello.");
 
             if (helloEnvelope.Type != MessageType.AgentHello || helloEnvelope.Payload is null)
             {
-                throw new DeskPilotException(ErrorCode.AgentProtocolError, "Expected agent.hello.");
+                throw new DeskPilotException(ErrorCode.PipeHandshakeFailed, "Expected agent.hello.");
             }
 
             var hello = JsonSerializer.Deserialize(helloEnvelope.Payload.Value, DeskPilotJsonContext.Default.AgentHelloPayload)
-                        ?? throw new DeskPilotException(ErrorCode.AgentProtocolError, "Invalid agent.hello payload.");
+                        ?? throw new DeskPilotException(ErrorCode.PipeHandshakeFailed, "Invalid agent.hello payload.");
 
             // The handshake must match the Windows session this pipe was created for. On any
             // mismatch the exception reaches the catch below, and the pipe is disposed in finally.
@@ -298,7 +303,7 @@ public sealed class NamedPipeServerHost(
     {
         switch (message.Type)
         {
-            case MessageType.AgentHeartbeat:
+            case MessageType.ServiceStatusRequest:
                 var credentialStore = services.GetRequiredService<DeviceCredentialStore>();
                 var statusCloudWorker = services.GetRequiredService<CloudConnectionWorker>();
                 var statusPairingWorker = services.GetRequiredService<PairingWorker>();
@@ -320,14 +325,14 @@ public sealed class NamedPipeServerHost(
                     UtcNow = timeProvider.GetUtcNow()
                 };
                 await connection.SendAsync(
-                    MessageEnvelope.Create(MessageType.ServiceStatusResult, statusPayload, timeProvider, inReplyTo: message.MessageId),
+                    MessageEnvelope.Create(MessageType.ServiceStatus, statusPayload, timeProvider, inReplyTo: message.MessageId),
                     cancellationToken).ConfigureAwait(false);
                 break;
 
             // These message types are accepted but need no reply.
             case MessageType.AgentStatus:
             case MessageType.CommandAccepted:
-            case MessageType.CommandProgress:
+            case MessageType.CommandStarted:
                 break;
 
             case MessageType.PairingStartRequest:
@@ -336,7 +341,7 @@ public sealed class NamedPipeServerHost(
                     var pairingWorker = services.GetRequiredService<PairingWorker>();
                     var session = await pairingWorker.StartAsync(cancellationToken).ConfigureAwait(false);
                     await connection.SendAsync(
-                        MessageEnvelope.Create(MessageType.PairingStatusResult, new PairingStatusPayload
+                        MessageEnvelope.Create(MessageType.PairingStatus, new PairingStatusPayload
                         {
                             IsPaired = services.GetRequiredService<DeviceCredentialStore>().HasCredentials,
                             PairingId = session.PairingId,
@@ -350,7 +355,7 @@ public sealed class NamedPipeServerHost(
                 {
                     logger.LogWarning(ex, "Pairing start failed");
                     await connection.SendAsync(
-                        MessageEnvelope.Create(MessageType.PairingStatusResult, new PairingStatusPayload
+                        MessageEnvelope.Create(MessageType.PairingStatus, new PairingStatusPayload
                         {
                             IsPaired = false,
                             Message = $"Falha ao iniciar pareamento: {ex.Message}"
@@ -374,7 +379,7 @@ public sealed class NamedPipeServerHost(
                     // the throw lands in the catch below.
                     if (publishRequest is null)
                     {
-                        throw new DeskPilotException(ErrorCode.TelemetryInvalid, "Payload inválido.");
+                        throw new DeskPilotException(ErrorCode.InvalidMessage, "Payload inválido.");
                     }
 
                     var cloudWorker = services.GetRequiredService<CloudConnectionWorker>();
@@ -445,7 +450,7 @@ public sealed class NamedPipeServerHost(
                 coordinator?.Cancel(cancelRequest.ExecutionId);
                 break;
 
-            case MessageType.PowerActionRequestFromAgent when message.Payload is not null:
+            case MessageType.PowerActionRequest when message.Payload is not null:
                 var request = JsonSerializer.Deserialize(message.Payload.Value, DeskPilotJsonContext.Default.PowerActionRequestPayload);
                 if (request is null)
                 {
@@ -480,7 +485,7 @@ public sealed class NamedPipeServerHost(
                 CancellationToken.None).ConfigureAwait(false);
 
             var envelope = MessageEnvelope.Create(
-                resultPayload.Success ? MessageType.CommandGetResult : MessageType.CommandRejected,
+                resultPayload.Success ? MessageType.PowerActionCompleted : MessageType.PowerActionFailed,
                 resultPayload,
                 timeProvider,
                 inReplyTo: request.ExecutionId);
@@ -504,20 +509,20 @@ public sealed class NamedPipeServerHost(
 
         if (payload.SessionId != session.SessionId)
         {
-            throw new DeskPilotException(ErrorCode.AgentProtocolError, $"Session ID mismatch: agent={payload.SessionId}, expected={session.SessionId}.");
+            throw new DeskPilotException(ErrorCode.PipeHandshakeFailed, $"Session ID mismatch: agent={payload.SessionId}, expected={session.SessionId}.");
         }
 
         // SIDs are compared ordinally and case-insensitively.
         if (!string.Equals(payload.UserSid, session.UserSid, StringComparison.OrdinalIgnoreCase))
         {
-            throw new DeskPilotException(ErrorCode.AgentProtocolError,
+            throw new DeskPilotException(ErrorCode.PipeHandshakeFailed,
                 $"User SID mismatch during handshake.");
         }
 
         // The nonce is echoed back in service.hello, so it must be present.
         if (string.IsNullOrWhiteSpace(payload.Nonce))
         {
-            throw new DeskPilotException(ErrorCode.AgentProtocolError, "Nonce is required.");
+            throw new DeskPilotException(ErrorCode.PipeHandshakeFailed, "Nonce is required.");
         }
     }
 

@@ -51,6 +51,17 @@ public sealed class PowerActionCoordinator
 
     public static PowerActionCoordinator? Instance { get; private set; }
 
+    public bool HasPending
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _pendingExecutionId is not null;
+            }
+        }
+    }
+
     /// <summary>Cancels a pending countdown that matches the execution id of an agent's power action request.</summary>
     public void NotifyAgentMessage(MessageEnvelope message)
     {
@@ -107,20 +118,20 @@ public sealed class PowerActionCoordinator
 
         return request.Action switch
         {
-            Contracts.Commands.PrivilegedAction.Shutdown
-            or Contracts.Commands.PrivilegedAction.Restart
+            Contracts.Commands.PrivilegedAction.ShutdownComputer
+            or Contracts.Commands.PrivilegedAction.RestartComputer
                 => await RunCountdownAsync(request, cancellationToken).ConfigureAwait(false),
-            Contracts.Commands.PrivilegedAction.CancelShutdown
+            Contracts.Commands.PrivilegedAction.CancelPendingShutdown
                 => await CancelPendingAsync(request, cancellationToken).ConfigureAwait(false),
             Contracts.Commands.PrivilegedAction.LockWorkstation
-            or Contracts.Commands.PrivilegedAction.Sleep
-            or Contracts.Commands.PrivilegedAction.Hibernate
+            or Contracts.Commands.PrivilegedAction.SuspendComputer
+            or Contracts.Commands.PrivilegedAction.HibernateComputer
                 => await RunImmediateAsync(request, cancellationToken).ConfigureAwait(false),
             Contracts.Commands.PrivilegedAction.RunAllowlistedExecutable
             or Contracts.Commands.PrivilegedAction.OpenAllowlistedPath
             or Contracts.Commands.PrivilegedAction.CreateAgentWindowsAccount
-                => throw new DeskPilotException(Contracts.Errors.ErrorCode.NotApproved, $"Action {request.Action} is handled elsewhere."),
-            _ => throw new DeskPilotException(Contracts.Errors.ErrorCode.NotApproved, $"Action {request.Action} is not in the allowlist.")
+                => throw new DeskPilotException(Contracts.Errors.ErrorCode.PrivilegedActionDenied, $"Action {request.Action} is handled elsewhere."),
+            _ => throw new DeskPilotException(Contracts.Errors.ErrorCode.PrivilegedActionDenied, $"Action {request.Action} is not in the allowlist.")
         };
     }
 
@@ -149,10 +160,10 @@ public sealed class PowerActionCoordinator
         // The request can shorten the countdown but never lengthen it past the configured default,
         // e.g. request 120 with default 60 gives 60; zero or negative skips the countdown and acts
         // at once.
-        var delaySeconds = Math.Min(request.DelaySeconds, opts.DefaultPowerCountdownSeconds);
+        var delaySeconds = Math.Min(request.DelaySeconds, opts.DefaultPowerDelaySeconds);
         if (opts.RequirePowerActionApproval && !request.Approved)
         {
-            throw new DeskPilotException(Contracts.Errors.ErrorCode.NotApproved, "UI approval required for power action.");
+            throw new DeskPilotException(Contracts.Errors.ErrorCode.PrivilegedActionDenied, "UI approval required for power action.");
         }
 
         var started = _timeProvider.GetUtcNow();
@@ -167,7 +178,7 @@ public sealed class PowerActionCoordinator
 
         _pipeHost.Broadcast(new MessageEnvelope
         {
-            Type = MessageType.PowerCountdownStarted,
+            Type = MessageType.PowerActionAccepted,
             Payload = JsonSerializer.SerializeToElement(
                 new PowerCountdownStartedPayload
                 {
@@ -192,16 +203,17 @@ public sealed class PowerActionCoordinator
 
             _pipeHost.Broadcast(new MessageEnvelope
             {
-                Type = MessageType.PowerCountdownTick,
+                Type = MessageType.PowerActionProgress,
                 Payload = JsonSerializer.SerializeToElement(
-                    new PowerCountdownTickPayload
+                    new PowerActionProgressPayload
                     {
                         ExecutionId = request.ExecutionId,
+                        Action = request.Action,
                         RemainingSeconds = remaining,
                         Message = $"{request.Action} in {remaining}s. {riskyCopy}",
-                        CancellationAvailable = opts.AllowPowerActionCancellation
+                        CancellationAvailable = opts.AllowCancelPowerActions
                     },
-                    DeskPilotJsonContext.Default.PowerCountdownTickPayload)
+                    DeskPilotJsonContext.Default.PowerActionProgressPayload)
             });
 
             try
@@ -230,12 +242,12 @@ public sealed class PowerActionCoordinator
                 ExecutionId = request.ExecutionId,
                 Success = false,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds,
-                ErrorCode = Contracts.Errors.ErrorCode.UserCancelled.ToString(),
+                ErrorCode = Contracts.Errors.ErrorCode.Cancelled.ToString(),
                 ErrorMessage = "User cancelled during countdown."
             };
             _pipeHost.Broadcast(new MessageEnvelope
             {
-                Type = MessageType.PowerCountdownCancelled,
+                Type = MessageType.PowerActionCancel,
                 Payload = JsonSerializer.SerializeToElement(
                     new PowerCountdownEndedPayload(request.ExecutionId),
                     DeskPilotJsonContext.Default.PowerCountdownEndedPayload)
@@ -269,7 +281,7 @@ public sealed class PowerActionCoordinator
                 ExecutionId = request.ExecutionId,
                 Success = false,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds,
-                ErrorCode = Contracts.Errors.ErrorCode.UnexpectedError.ToString(),
+                ErrorCode = Contracts.Errors.ErrorCode.PowerActionFailed.ToString(),
                 ErrorMessage = ex.Message
             };
         }
@@ -337,7 +349,7 @@ public sealed class PowerActionCoordinator
                 ExecutionId = request.ExecutionId,
                 Success = false,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds,
-                ErrorCode = Contracts.Errors.ErrorCode.UnexpectedError.ToString(),
+                ErrorCode = Contracts.Errors.ErrorCode.PowerActionFailed.ToString(),
                 ErrorMessage = ex.Message
             };
             await PersistAsync(result, cancellationToken).ConfigureAwait(false);
