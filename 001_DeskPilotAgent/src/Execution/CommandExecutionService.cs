@@ -36,7 +36,7 @@ public sealed class CommandExecutionService
         Guid executionId,
         DateTimeOffset expiresAt,
         string source,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Expiry is checked once, before any lookup. A run that starts in time may still finish
         // after expiresAt.
@@ -58,7 +58,7 @@ public sealed class CommandExecutionService
         // including "Local", is treated as remote.
         if (source != "local" && !command.AllowRemoteExecution)
         {
-            throw new DeskPilotException(ErrorCode.RemoteExecutionDisabled, "Remote execution is disabled for this command.");
+            throw new DeskPilotException(ErrorCode.CommandDisabled, "Remote execution is disabled for this command.");
         }
 
         // Exceptions thrown here (disabled, validation, timeout, caller cancellation) skip the

@@ -56,7 +56,7 @@ public sealed class LocalCommandExecutor
                     ? Path.GetDirectoryName(command.TargetPath)
                     : command.WorkingDirectory) ?? Environment.CurrentDirectory,
                 UseShellExecute = false,
-                CreateNoWindow = command.Type is CommandType.BatchFile or CommandType.PowerShellScriptFile,
+                CreateNoWindow = command.Type is CommandType.BatchFile or CommandType.CommandFile,
                 RedirectStandardOutput = false,
                 RedirectStandardError = false,
             };
@@ -87,7 +87,7 @@ public sealed class LocalCommandExecutor
                     // ignore
                 }
 
-                throw new DeskPilotException(ErrorCode.ExecutionTimeout, "Command timed out.");
+                throw new DeskPilotException(ErrorCode.TimedOut, "Command timed out.");
             }
 
             var completed = _timeProvider.GetUtcNow();
@@ -134,7 +134,7 @@ public sealed class LocalCommandExecutor
         // Any ".." substring is rejected, including names like "a..b.exe".
         if (target.Contains("..", StringComparison.Ordinal))
         {
-            throw new DeskPilotException(ErrorCode.PathTraversalRejected, "Path traversal is not allowed.");
+            throw new DeskPilotException(ErrorCode.PathNotAllowed, "Path traversal is not allowed.");
         }
 
         // A quote would break out of the quoting built for cmd.exe below.
@@ -148,8 +148,8 @@ public sealed class LocalCommandExecutor
         return command.Type switch
         {
             CommandType.Executable => (target, command.Arguments ?? string.Empty),
-            CommandType.BatchFile or CommandType.PowerShellScriptFile => ("cmd.exe", $"/d /s /c \"\"{target}\"\""),
-            CommandType.PowerShellScriptInline or CommandType.InstalledApplication or CommandType.WindowsSettingsUri =>
+            CommandType.BatchFile or CommandType.CommandFile => ("cmd.exe", $"/d /s /c \"\"{target}\"\""),
+            CommandType.OpenFile or CommandType.OpenFolder or CommandType.OpenUrl or CommandType.WindowsAction or CommandType.CommandSequence =>
                 throw new DeskPilotException(
                     ErrorCode.ValidationFailed,
                     $"Command type {command.Type} is not enabled in the Phase 1–3 spike. Use Executable or BatchFile."),

@@ -121,6 +121,8 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public bool IsConnected => _pipeClient.State == PipeConnectionState.Connected;
 
+    public bool HasPendingRestart => PendingPowerExecutionId is not null;
+
     public string PairedAccountText
     {
         get
@@ -389,8 +391,8 @@ public partial class MainViewModel : ObservableObject
         {
             Filter = NewCommandType switch
             {
-                CommandType.Batch => "Batch (*.bat)|*.bat|All files (*.*)|*.*",
-                CommandType.Cmd => "CMD (*.cmd)|*.cmd|All files (*.*)|*.*",
+                CommandType.BatchFile => "Batch (*.bat)|*.bat|All files (*.*)|*.*",
+                CommandType.CommandFile => "CMD (*.cmd)|*.cmd|All files (*.*)|*.*",
                 _ => "Executable (*.exe)|*.exe|All files (*.*)|*.*",
             },
         };
@@ -464,7 +466,7 @@ public partial class MainViewModel : ObservableObject
             await _pipeClient.RequestPowerActionAsync(new PowerActionRequestPayload
             {
                 ExecutionId = execId,
-                Action = PrivilegedAction.RestartAfterDelay,
+                Action = PrivilegedAction.RestartComputer,
                 RequestedAt = _timeProvider.GetUtcNow(),
                 ExpiresAt = _timeProvider.GetUtcNow().AddMinutes(2),
                 DelaySeconds = _options.Value.DefaultCommandTimeoutSeconds > 0 ? 30 : 30,
