@@ -64,6 +64,12 @@ public sealed class CloudDevice
     }
 
     /// <summary>
+    /// Sends the envelope without waiting for an answer; nothing when the device is not connected.
+    /// </summary>
+    public Task NotifyAsync(MessageEnvelope envelope, CancellationToken cancellationToken) =>
+        _socket is { State: WebSocketState.Open } socket ? SendAsync(socket, envelope, cancellationToken) : Task.CompletedTask;
+
+    /// <summary>
     /// Sends the envelope and waits for the device's final answer; null when the device is not
     /// connected or does not answer by the deadline.
     /// </summary>

@@ -152,7 +152,7 @@ public static class CloudServer
 
             device.Revoked = true;
             // The device answers a revoke by closing its socket, so no answer is awaited.
-            await device.RequestAsync(MessageEnvelope.Create(MessageType.DeviceRevoke, TimeProvider.System, id), TimeSpan.Zero, ct);
+            await device.NotifyAsync(MessageEnvelope.Create(MessageType.DeviceRevoke, TimeProvider.System, id), ct);
             return Results.NoContent();
         });
 
