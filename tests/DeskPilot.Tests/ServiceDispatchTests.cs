@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using DeskPilot.Contracts.Commands;
 using DeskPilot.Contracts.Errors;
+using DeskPilot.Contracts.Protocol;
 using DeskPilot.Service.Data;
 using DeskPilot.Service.Power;
 using Microsoft.EntityFrameworkCore;
@@ -76,6 +77,19 @@ public class ServiceDispatchTests
         Assert.Equal(nameof(ErrorCode.Cancelled), result.ErrorCode);
         Assert.Equal(["shutdown.exe /a"], TestPaths.ReadPowerLog(log));
         Assert.Equal("Idle", (await host.DispatchAsync(PrivilegedAction.GetPowerStatus, Guid.NewGuid())).ErrorMessage);
+
+        // An older, shorter countdown that ends while a newer one runs leaves the newer one cancellable.
+        var coordinator = host.Services.GetRequiredService<PowerActionCoordinator>();
+        var older = coordinator.ExecuteAsync(new PowerActionRequestPayload
+        {
+            ExecutionId = Guid.NewGuid(), Action = PrivilegedAction.RestartComputer, DelaySeconds = 1, ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(1),
+        }, CancellationToken.None);
+        await ServiceTestHost.WaitUntilAsync(() => coordinator.HasPending);
+        var newer = host.DispatchAsync(PrivilegedAction.ShutdownComputer, Guid.NewGuid());
+        Assert.True((await older).Success);
+        await host.DispatchAsync(PrivilegedAction.CancelPendingShutdown, Guid.NewGuid());
+        Assert.Equal(nameof(ErrorCode.Cancelled), (await newer).ErrorCode);
+        Assert.Equal(["shutdown.exe /a", "shutdown.exe /r /t 0", "shutdown.exe /a"], TestPaths.ReadPowerLog(log));
     }
 
     [Fact]

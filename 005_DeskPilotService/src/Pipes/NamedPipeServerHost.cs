@@ -215,17 +215,12 @@ public sealed class NamedPipeServerHost(
             // mismatch the exception reaches the catch below, and the pipe is disposed in finally.
             ValidateHandshake(session, hello);
 
-            // Ownership of the pipe moves to the connection wrapper from this point on;
-            // clear it so it is not disposed again in the finally block.
             var connection = new AgentSessionConnection(
                 pipe,
                 session.SessionId,
                 hello.UserSid,
                 hello.UserName,
                 hello.AgentVersion);
-            // From here the connection owns the pipe. The finally block disposes only a pipe that
-            // never reached a connection.
-            pipe = null;
 
             var credentialStore = services.GetRequiredService<DeviceCredentialStore>();
             var storedCredentials = credentialStore.Load();
@@ -250,6 +245,9 @@ public sealed class NamedPipeServerHost(
             // can see the connection, it can also find and cancel its token.
             _sessionCts[session.SessionId] = sessionCts;
             _sessions[session.SessionId] = connection;
+            // From here the stored connection owns the pipe and RemoveSessionAsync disposes it. The
+            // finally block disposes only a pipe whose connection was never stored.
+            pipe = null;
 
             logger.LogInformation(
                 "Agent connected: session={SessionId} user={User} version={Version}",

@@ -169,7 +169,7 @@ public sealed class PowerActionCoordinator
         var started = _timeProvider.GetUtcNow();
         // Linked to the caller's token, so a dropped caller also ends the countdown and is
         // recorded as a user cancel.
-        var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         lock (_gate)
         {
             _pendingCts = cts;
@@ -228,11 +228,14 @@ public sealed class PowerActionCoordinator
         }
 
         // Cleared before persisting so a late cancel cannot signal a countdown that has already
-        // ended.
+        // ended; a slot that a newer countdown took over stays with it.
         lock (_gate)
         {
-            _pendingCts = null;
-            _pendingExecutionId = null;
+            if (_pendingCts == cts)
+            {
+                _pendingCts = null;
+                _pendingExecutionId = null;
+            }
         }
 
         if (cancelledByUser)
@@ -328,23 +331,21 @@ public sealed class PowerActionCoordinator
         CancellationToken cancellationToken)
     {
         var started = _timeProvider.GetUtcNow();
+        CommandCompletedPayload result;
         try
         {
             PowerManager.Execute(request.Action, 0);
-            var result = new CommandCompletedPayload
+            result = new CommandCompletedPayload
             {
                 ExecutionId = request.ExecutionId,
                 Success = true,
                 ExitCode = 0,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds
             };
-            await PersistAsync(result, cancellationToken).ConfigureAwait(false);
-            _idempotency.TryAdd(request.ExecutionId, result);
-            return result;
         }
         catch (Exception ex)
         {
-            var result = new CommandCompletedPayload
+            result = new CommandCompletedPayload
             {
                 ExecutionId = request.ExecutionId,
                 Success = false,
@@ -352,10 +353,11 @@ public sealed class PowerActionCoordinator
                 ErrorCode = Contracts.Errors.ErrorCode.PowerActionFailed.ToString(),
                 ErrorMessage = ex.Message
             };
-            await PersistAsync(result, cancellationToken).ConfigureAwait(false);
-            _idempotency.TryAdd(request.ExecutionId, result);
-            return result;
         }
+
+        await PersistAsync(result, cancellationToken).ConfigureAwait(false);
+        _idempotency.TryAdd(request.ExecutionId, result);
+        return result;
     }
 
     private async Task PersistAsync(CommandCompletedPayload result, CancellationToken cancellationToken)
