@@ -73,11 +73,11 @@ public sealed class LocalCommandExecutor
             {
                 await process.WaitForExitAsync(timeoutCts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            catch (OperationCanceledException)
             {
-                // Only the timeout reaches here. Caller cancellation propagates without a kill.
-                // The whole tree is killed because cmd.exe starts child processes. A failed kill
-                // is ignored so the timeout error still surfaces.
+                // The timeout or the caller's cancellation reaches here; the latter propagates after
+                // the kill. The whole tree is killed because cmd.exe starts child processes. A failed
+                // kill is ignored so the timeout error still surfaces.
                 try
                 {
                     process.Kill(entireProcessTree: true);
@@ -87,6 +87,7 @@ public sealed class LocalCommandExecutor
                     // ignore
                 }
 
+                cancellationToken.ThrowIfCancellationRequested();
                 throw new DeskPilotException(ErrorCode.TimedOut, "Command timed out.");
             }
 
@@ -105,11 +106,11 @@ public sealed class LocalCommandExecutor
         }
         catch (DeskPilotException)
         {
-            // Rethrown so validation and timeout codes survive. Other exceptions, such as a
-            // missing file, become a failed payload with no exit code.
+            // Rethrown so validation and timeout codes survive. Other exceptions but the caller's
+            // cancellation, such as a missing file, become a failed payload with no exit code.
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             var completed = _timeProvider.GetUtcNow();
             return new CommandCompletedPayload
