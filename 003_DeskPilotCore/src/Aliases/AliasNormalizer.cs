@@ -14,7 +14,7 @@ public static partial class AliasNormalizer
         }
 
         var normalized = alias.Trim();
-        normalized = OuterPunctuationRegex().Replace(normalized, string.Empty);
+        normalized = OuterPunctuationRegex().Replace(normalized, string.Empty).Trim();
         normalized = CollapseWhitespaceRegex().Replace(normalized, " ");
         normalized = RemoveDiacritics(normalized);
 
