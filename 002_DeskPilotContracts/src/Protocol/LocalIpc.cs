@@ -10,7 +10,7 @@ using DeskPilot.Contracts.Commands;
 /// </summary>
 public sealed class MessageEnvelope
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
     /// <summary>
     /// Each envelope gets a fresh version 7 Guid unless one is set, so ids are time-ordered and
     /// unique per message.
@@ -82,7 +82,7 @@ public sealed class MessageEnvelope
 
 public sealed class AgentHelloPayload
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
     public required string AgentVersion { get; init; }
     public int SessionId { get; init; }
     public required string UserSid { get; init; }
@@ -92,7 +92,7 @@ public sealed class AgentHelloPayload
 
 public sealed class ServiceHelloPayload
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
     public required string ServiceVersion { get; init; }
     public Guid? DeviceId { get; init; }
     public bool Authenticated { get; init; }

@@ -7,7 +7,7 @@ namespace DeskPilot.Contracts.Protocol;
 /// </summary>
 public sealed class DeviceHelloPayload
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
 
     public required Guid DeviceId { get; init; }
     public required string ServiceVersion { get; init; }
@@ -28,7 +28,7 @@ public sealed class DeviceHelloPayload
 
 public sealed class ServerHelloPayload
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
     public required string ServerVersion { get; init; }
     public DateTimeOffset ServerUtcNow { get; init; }
 }

@@ -173,7 +173,7 @@ public sealed class NamedPipeServerHost(
 
     private async Task AcceptSessionAsync(WindowsSessionInfo session, CancellationToken stoppingToken)
     {
-        var pipeName = $"DeskPilot.Session-{session.SessionId}";
+        var pipeName = $"{ProtocolConstants.NamedPipeBaseName}-{session.SessionId}";
         NamedPipeServerStream? pipe = null;
 
         try
@@ -500,9 +500,9 @@ public sealed class NamedPipeServerHost(
     private static void ValidateHandshake(WindowsSessionInfo session, AgentHelloPayload payload)
     {
         // Only protocol version 1 is accepted.
-        if (payload.ProtocolVersion != 1)
+        if (payload.ProtocolVersion != ProtocolConstants.ProtocolVersion)
         {
-            throw new DeskPilotException(ErrorCode.ProtocolVersionMismatch, $"Agent protocol {payload.ProtocolVersion} != {1}.");
+            throw new DeskPilotException(ErrorCode.ProtocolVersionMismatch, $"Agent protocol {payload.ProtocolVersion} != {ProtocolConstants.ProtocolVersion}.");
         }
 
         if (payload.SessionId != session.SessionId)
