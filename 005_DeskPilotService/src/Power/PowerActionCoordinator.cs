@@ -1,8 +1,10 @@
 using System.Text.Json;
+using DeskPilot.Contracts.Commands;
 using DeskPilot.Contracts.Errors;
 using DeskPilot.Contracts.Protocol;
 using DeskPilot.Core.Execution;
 using DeskPilot.Core.Idempotency;
+using DeskPilot.Infrastructure.Options;
 using DeskPilot.Service.Data;
 using DeskPilot.Service.Pipes;
 using DeskPilot.Windows.Power;
@@ -20,7 +22,7 @@ public sealed class PowerActionCoordinator
 {
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly NamedPipeServerHost _pipeHost;
-    private readonly IOptions<Infrastructure.Options.ServiceOptions> _options;
+    private readonly IOptions<ServiceOptions> _options;
     private readonly TimeProvider _timeProvider;
     private readonly ILogger<PowerActionCoordinator> _logger;
     private readonly IdempotencyCache<CommandCompletedPayload> _idempotency = new();
@@ -35,7 +37,7 @@ public sealed class PowerActionCoordinator
     public PowerActionCoordinator(
         IServiceScopeFactory scopeFactory,
         NamedPipeServerHost pipeHost,
-        IOptions<Infrastructure.Options.ServiceOptions> options,
+        IOptions<ServiceOptions> options,
         TimeProvider timeProvider,
         ILogger<PowerActionCoordinator> logger)
     {
@@ -118,20 +120,20 @@ public sealed class PowerActionCoordinator
 
         return request.Action switch
         {
-            Contracts.Commands.PrivilegedAction.ShutdownComputer
-            or Contracts.Commands.PrivilegedAction.RestartComputer
+            PrivilegedAction.ShutdownComputer
+            or PrivilegedAction.RestartComputer
                 => await RunCountdownAsync(request, cancellationToken).ConfigureAwait(false),
-            Contracts.Commands.PrivilegedAction.CancelPendingShutdown
+            PrivilegedAction.CancelPendingShutdown
                 => await CancelPendingAsync(request, cancellationToken).ConfigureAwait(false),
-            Contracts.Commands.PrivilegedAction.LockWorkstation
-            or Contracts.Commands.PrivilegedAction.SuspendComputer
-            or Contracts.Commands.PrivilegedAction.HibernateComputer
+            PrivilegedAction.LockWorkstation
+            or PrivilegedAction.SuspendComputer
+            or PrivilegedAction.HibernateComputer
                 => await RunImmediateAsync(request, cancellationToken).ConfigureAwait(false),
-            Contracts.Commands.PrivilegedAction.RunAllowlistedExecutable
-            or Contracts.Commands.PrivilegedAction.OpenAllowlistedPath
-            or Contracts.Commands.PrivilegedAction.CreateAgentWindowsAccount
-                => throw new DeskPilotException(Contracts.Errors.ErrorCode.PrivilegedActionDenied, $"Action {request.Action} is handled elsewhere."),
-            _ => throw new DeskPilotException(Contracts.Errors.ErrorCode.PrivilegedActionDenied, $"Action {request.Action} is not in the allowlist.")
+            PrivilegedAction.RunAllowlistedExecutable
+            or PrivilegedAction.OpenAllowlistedPath
+            or PrivilegedAction.CreateAgentWindowsAccount
+                => throw new DeskPilotException(ErrorCode.PrivilegedActionDenied, $"Action {request.Action} is handled elsewhere."),
+            _ => throw new DeskPilotException(ErrorCode.PrivilegedActionDenied, $"Action {request.Action} is not in the allowlist.")
         };
     }
 
@@ -163,7 +165,7 @@ public sealed class PowerActionCoordinator
         var delaySeconds = Math.Min(request.DelaySeconds, opts.DefaultPowerDelaySeconds);
         if (opts.RequirePowerActionApproval && !request.Approved)
         {
-            throw new DeskPilotException(Contracts.Errors.ErrorCode.PrivilegedActionDenied, "UI approval required for power action.");
+            throw new DeskPilotException(ErrorCode.PrivilegedActionDenied, "UI approval required for power action.");
         }
 
         var started = _timeProvider.GetUtcNow();
@@ -190,7 +192,7 @@ public sealed class PowerActionCoordinator
         });
 
         var cancelledByUser = false;
-        var riskyCopy = request.CountdownMessage ?? "Save your work before continuing.";
+        var countdownMessage = request.CountdownMessage ?? "Save your work before continuing.";
         for (var remaining = delaySeconds; remaining > 0; remaining--)
         {
             // Checked before each tick so a cancel that lands between delays stops before another
@@ -210,7 +212,7 @@ public sealed class PowerActionCoordinator
                         ExecutionId = request.ExecutionId,
                         Action = request.Action,
                         RemainingSeconds = remaining,
-                        Message = $"{request.Action} in {remaining}s. {riskyCopy}",
+                        Message = $"{request.Action} in {remaining}s. {countdownMessage}",
                         CancellationAvailable = opts.AllowCancelPowerActions
                     },
                     DeskPilotJsonContext.Default.PowerActionProgressPayload)
@@ -245,7 +247,7 @@ public sealed class PowerActionCoordinator
                 ExecutionId = request.ExecutionId,
                 Success = false,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds,
-                ErrorCode = Contracts.Errors.ErrorCode.Cancelled.ToString(),
+                ErrorCode = ErrorCode.Cancelled.ToString(),
                 ErrorMessage = "User cancelled during countdown."
             };
             _pipeHost.Broadcast(new MessageEnvelope
@@ -262,7 +264,7 @@ public sealed class PowerActionCoordinator
             return cancelled;
         }
 
-        var success = new CommandCompletedPayload
+        var result = new CommandCompletedPayload
         {
             ExecutionId = request.ExecutionId,
             Success = true,
@@ -279,19 +281,19 @@ public sealed class PowerActionCoordinator
         }
         catch (Exception ex)
         {
-            success = new CommandCompletedPayload
+            result = new CommandCompletedPayload
             {
                 ExecutionId = request.ExecutionId,
                 Success = false,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds,
-                ErrorCode = Contracts.Errors.ErrorCode.PowerActionFailed.ToString(),
+                ErrorCode = ErrorCode.PowerActionFailed.ToString(),
                 ErrorMessage = ex.Message
             };
         }
 
-        await PersistAsync(success, cancellationToken).ConfigureAwait(false);
-        _idempotency.TryAdd(request.ExecutionId, success);
-        return success;
+        await PersistAsync(result, cancellationToken).ConfigureAwait(false);
+        _idempotency.TryAdd(request.ExecutionId, result);
+        return result;
     }
 
     private async Task<CommandCompletedPayload> CancelPendingAsync(
@@ -350,7 +352,7 @@ public sealed class PowerActionCoordinator
                 ExecutionId = request.ExecutionId,
                 Success = false,
                 DurationMs = (long)(_timeProvider.GetUtcNow() - started).TotalMilliseconds,
-                ErrorCode = Contracts.Errors.ErrorCode.PowerActionFailed.ToString(),
+                ErrorCode = ErrorCode.PowerActionFailed.ToString(),
                 ErrorMessage = ex.Message
             };
         }
