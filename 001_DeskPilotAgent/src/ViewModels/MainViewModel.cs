@@ -19,7 +19,6 @@ public partial class MainViewModel : ObservableObject
     private readonly ServicePipeClient _pipeClient;
     private readonly CommandExecutionService _executionService;
     private readonly TimeProvider _timeProvider;
-    private readonly IOptions<AgentOptions> _options;
 
     public ObservableCollection<LocalCommandEntity> Commands { get; } = new();
     public ObservableCollection<LocalHistoryEntity> History { get; } = new();
@@ -81,7 +80,6 @@ public partial class MainViewModel : ObservableObject
         _pipeClient = pipeClient;
         _executionService = executionService;
         _timeProvider = timeProvider;
-        _options = options;
 
         // Pipe events may arrive off the UI thread, so each handler marshals through the
         // dispatcher. When Application.Current is null, as during shutdown, the update is skipped.
@@ -469,7 +467,7 @@ public partial class MainViewModel : ObservableObject
                 Action = PrivilegedAction.RestartComputer,
                 RequestedAt = _timeProvider.GetUtcNow(),
                 ExpiresAt = _timeProvider.GetUtcNow().AddMinutes(2),
-                DelaySeconds = _options.Value.DefaultCommandTimeoutSeconds > 0 ? 30 : 30,
+                DelaySeconds = 30,
                 ShowLocalWarning = true,
                 AllowCancel = true,
             }).ConfigureAwait(true);
