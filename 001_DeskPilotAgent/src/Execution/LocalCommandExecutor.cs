@@ -153,7 +153,7 @@ public sealed class LocalCommandExecutor
             CommandType.OpenFile or CommandType.OpenFolder or CommandType.OpenUrl or CommandType.WindowsAction or CommandType.CommandSequence =>
                 throw new DeskPilotException(
                     ErrorCode.ValidationFailed,
-                    $"Command type {command.Type} is not enabled in the Phase 1–3 spike. Use Executable or BatchFile."),
+                    $"Command type {command.Type} is not enabled. Use Executable or BatchFile."),
             _ => throw new DeskPilotException(ErrorCode.ValidationFailed, $"Unsupported command type {command.Type}."),
         };
     }
