@@ -56,7 +56,7 @@ public static class DeskPilotLogging
                 .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
                 .WriteTo.File(
                     Path.Combine(logDirectory, $"{applicationName}-.log"),
-                    rollingInterval: global::Serilog.RollingInterval.Day,
+                    rollingInterval: RollingInterval.Day,
                     retainedFileCountLimit: 14,
                     fileSizeLimitBytes: 1024 * 1024 * 1024,
                     shared: true,

@@ -147,7 +147,7 @@ public sealed class PrivilegedActionDispatcher
     /// </summary>
     private CommandCompletedPayload GetSessions(Guid executionId)
     {
-        var sessions = Windows.Sessions.SessionEnumerator.GetInteractiveSessions();
+        var sessions = SessionEnumerator.GetInteractiveSessions();
         return new CommandCompletedPayload
         {
             ExecutionId = executionId,
